@@ -274,9 +274,10 @@ internal sealed class LauncherForm : Form
 			{
 				status.Text = "Procurando nova versão do launcher…";
 				SetProgress(0);
-				// True means the launcher is replacing itself. The method returns with play and
-				// retry still disabled, and the game check is skipped.
-				if (await selfUpdater.UpdateAsync(handler, closing.Token)) return;
+				// True means the worker is replacing the launcher and waits for it to exit. The
+				// close is posted so that it runs once the finally block has cleared updating, which
+				// OnFormClosing would refuse; the game check is skipped.
+				if (await selfUpdater.PrepareUpdateAsync(handler, closing.Token)) { BeginInvoke(new Action(Close)); return; }
 			}
 			status.Text = await updater.UpdateAsync(handler, closing.Token);
 			// Play is enabled only when the updater reports a ready client, even if the update
@@ -350,7 +351,7 @@ internal sealed class LauncherForm : Form
 			LinkBehavior = LinkBehavior.HoverUnderline
 		};
 		// Paths are appended to the site root, so each must begin with "/".
-		link.LinkClicked += (_, _) => OpenLink(new Uri("https://syratra.example" + path));
+		link.LinkClicked += (_, _) => OpenLink(new Uri(LauncherNews.Site, path));
 		return link;
 	}
 

@@ -8,7 +8,9 @@ namespace SyraTra.Launcher;
 // schema, content length, and same-site HTTPS path.
 internal static class LauncherNews
 {
-    private static readonly Uri Site = new("https://syratra.com");
+    // SYRATRA_SITE points the launcher at another copy of the site, such as the stand-in in stubs/.
+    internal static readonly Uri Site = new(
+        Environment.GetEnvironmentVariable("SYRATRA_SITE") ?? "https://syratra.com");
     private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
     {
         Timeout = TimeSpan.FromSeconds(12)
@@ -41,7 +43,7 @@ internal static class LauncherNews
             using HttpResponseMessage response = await Http.SendAsync(
                 request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             // The buffer is one byte larger than the limit, so a full read proves the body is
             // oversized without reading the rest; a 65537-byte read is rejected.
             var bytes = new byte[MaxBytes + 1];

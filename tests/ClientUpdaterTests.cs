@@ -1,0 +1,60 @@
+namespace SyraTra.Launcher.Tests;
+
+public class ClientUpdaterTests
+{
+    private static readonly byte[] Game = TestSite.GamePackage();
+    private static readonly IProgress<UpdateProgress> Ignored = new Progress<UpdateProgress>();
+
+    [Fact]
+    public async Task InstallsTheGameAndPlaysIt()
+    {
+        TestSite.Reset();
+        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
+        string root = TestSite.NewFolder();
+        using var updater = new ClientUpdater(root);
+
+        Assert.Equal("SyraTra 1.0.0 foi instalado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
+        Assert.True(updater.IsReady);
+        updater.Play();
+
+        string started = Path.Combine(root, "Client", "started.txt");
+        TestSite.Pump(() => File.Exists(started));
+        Assert.Contains(Path.Combine(root, "Client"), File.ReadAllText(started));
+    }
+
+    [Fact]
+    public async Task DownloadsOnlyANewVersion()
+    {
+        TestSite.Reset();
+        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
+        using var updater = new ClientUpdater(TestSite.NewFolder());
+        await updater.UpdateAsync(Ignored, CancellationToken.None);
+        TestSite.Requests.Clear();
+
+        Assert.Equal("SyraTra 1.0.0 está atualizado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
+        Assert.False(TestSite.WasRequested("/updates/client/windows-x64/SyraTra-1.0.0.zip"));
+        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", Game);
+        Assert.Equal("SyraTra 1.1.0 foi instalado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task RefusedUpdatesLeaveTheInstalledGame()
+    {
+        TestSite.Reset();
+        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
+        string root = TestSite.NewFolder();
+        using var updater = new ClientUpdater(root);
+        await updater.UpdateAsync(Ignored, CancellationToken.None);
+
+        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", [.. Game, 0], new string('0', 64));
+        // The form catches InvalidOperationException; a bare InvalidDataException would crash it.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => updater.UpdateAsync(Ignored, CancellationToken.None));
+        Assert.False(updater.IsReady);
+        Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(root, "client-version.txt")));
+        Assert.Equal(["Client", "client-version.txt"], Directory.GetFileSystemEntries(root).Select(Path.GetFileName).OrderBy(name => name));
+
+        TestSite.Put("/updates/client/windows-x64/manifest.json", """{"schema":1,"channel":"client-linux-x64","version":"1.1.0"}""");
+        Assert.Contains("não reconhece", await updater.UpdateAsync(Ignored, CancellationToken.None));
+        Assert.False(updater.IsReady);
+    }
+}
