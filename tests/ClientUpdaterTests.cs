@@ -5,16 +5,23 @@ public class ClientUpdaterTests
     private static readonly byte[] Game = TestSite.GamePackage();
     private static readonly IProgress<UpdateProgress> Ignored = new Progress<UpdateProgress>();
 
-    [Fact]
-    public async Task InstallsTheGameAndPlaysIt()
+    // The first check in a new per-user folder, as the form runs it: the site's 1.0.0 is installed.
+    private static async Task<ClientUpdater> Install(string root)
     {
         TestSite.Reset();
         TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
-        string root = TestSite.NewFolder();
-        using var updater = new ClientUpdater(root);
-
+        var updater = new ClientUpdater(root);
         Assert.Equal("SyraTra 1.0.0 foi instalado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
         Assert.True(updater.IsReady);
+        return updater;
+    }
+
+    [Fact]
+    public async Task InstallsTheGameAndPlaysIt()
+    {
+        string root = TestSite.NewFolder();
+        using ClientUpdater updater = await Install(root);
+
         updater.Play();
 
         string started = Path.Combine(root, "Client", "started.txt");
@@ -25,10 +32,7 @@ public class ClientUpdaterTests
     [Fact]
     public async Task DownloadsOnlyANewVersion()
     {
-        TestSite.Reset();
-        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
-        using var updater = new ClientUpdater(TestSite.NewFolder());
-        await updater.UpdateAsync(Ignored, CancellationToken.None);
+        using ClientUpdater updater = await Install(TestSite.NewFolder());
         TestSite.Requests.Clear();
 
         Assert.Equal("SyraTra 1.0.0 está atualizado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
@@ -40,11 +44,8 @@ public class ClientUpdaterTests
     [Fact]
     public async Task RefusedUpdatesLeaveTheInstalledGame()
     {
-        TestSite.Reset();
-        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
         string root = TestSite.NewFolder();
-        using var updater = new ClientUpdater(root);
-        await updater.UpdateAsync(Ignored, CancellationToken.None);
+        using ClientUpdater updater = await Install(root);
 
         TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", [.. Game, 0], new string('0', 64));
         // The form catches InvalidOperationException; a bare InvalidDataException would crash it.
