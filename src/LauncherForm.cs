@@ -32,7 +32,7 @@ internal sealed class LauncherForm : Form
 	private readonly Panel newsRows;
 	private readonly Button newsTab;
 	private readonly Button updatesTab;
-	private readonly CancellationTokenSource closing = new();
+	private CancellationTokenSource closing = new();
 	private IReadOnlyList<NewsItem> news = LauncherNews.ReadBuiltIn();
 	private string newsCategory = "news";
 	private Bitmap? background;
@@ -231,7 +231,7 @@ internal sealed class LauncherForm : Form
 		base.OnFormClosing(e);
 		closing.Cancel();
 		// While an update runs, closing is refused and only the token is cancelled. The window
-		// stays open until the user closes it again after the update stops.
+		// stays open until the user closes it again after the update stops, or checks again.
 		if (!updating) return;
 		e.Cancel = true;
 		status.Text = "Cancelando a atualização…";
@@ -256,6 +256,9 @@ internal sealed class LauncherForm : Form
 	{
 		// Guards against a second check started by Shown and the retry button at the same time.
 		if (updating) return;
+		// A close refused during an earlier check left the token cancelled; the window is still
+		// open, so this check gets a new one.
+		if (closing.IsCancellationRequested) closing = new();
 		updating = true;
 		retry.Enabled = false;
 		play.Enabled = false;

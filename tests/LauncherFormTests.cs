@@ -41,6 +41,13 @@ public class LauncherFormTests
         Assert.True(form.Visible);
         Assert.Equal("Cancelando a atualização…", status.Text);
         TestSite.Pump(() => status.Text == "A atualização foi cancelada.");
+
+        // Checking again instead of closing runs a whole new check.
+        TestSite.Stalled = null;
+        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", TestSite.GamePackage());
+        All(form).OfType<Button>().Single(button => button.Text == "Verificar").PerformClick();
+        TestSite.Pump(() => status.Text == "SyraTra 1.0.0 foi instalado.");
+        Assert.True(All(form).OfType<Button>().Single(button => button.Text == "Jogar").Enabled);
         form.Close();
         Assert.False(form.Visible);
     }
