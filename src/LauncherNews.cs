@@ -75,9 +75,8 @@ internal static class LauncherNews
         if (root.GetProperty("schema").GetInt32() != 1)
             return Array.Empty<NewsItem>();
         var result = new List<NewsItem>();
-        JsonElement items = root.GetProperty("items");
         // At most 24 entries are examined, so skipped ones still count toward the cap.
-        foreach (JsonElement value in items.EnumerateArray().Take(24))
+        foreach (JsonElement value in root.GetProperty("items").EnumerateArray().Take(24))
         {
             string kind = value.GetProperty("category").GetString()!;
             string title = value.GetProperty("title").GetString()!;

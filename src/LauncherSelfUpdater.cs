@@ -59,10 +59,10 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
             UpdateArtifact artifact = UpdateDownload.ReadArtifact(
                 root, $"{Channel}/SyraTra-Launcher-{version}.exe", MaximumSize);
             string executable = Environment.ProcessPath!;
-            string? directory = Path.GetDirectoryName(executable);
             // The stage sits beside the executable with a random GUID name; IsStageName later
             // accepts only this exact shape.
-            stage = Path.Combine(directory!, StagePrefix + Guid.NewGuid().ToString("N"));
+            stage = Path.Combine(
+                Path.GetDirectoryName(executable)!, StagePrefix + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(stage);
             string candidate = Path.Combine(stage, CandidateFile);
             await UpdateDownload.SaveAsync(
@@ -151,9 +151,8 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
             replaced = true;
 
             // The event name includes the stage GUID, so each update waits only for its own child.
-            string eventName = StartupEvent(name);
             using var startupSignal = new EventWaitHandle(
-                false, EventResetMode.ManualReset, eventName);
+                false, EventResetMode.ManualReset, StartupEvent(name));
             using (Process child = Start(installed, UpdatedArgument, name))
             {
                 if (WaitForStartup(child, startupSignal))
