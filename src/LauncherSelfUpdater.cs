@@ -122,7 +122,7 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
             return;
         string? installed = null;
         string backup = Path.Combine(stage, BackupFile);
-        Version? failed = null;
+        Version? version = null;
         var replaced = false;
         var removeStage = true;
         try
@@ -135,15 +135,15 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
             if (!IsFileName(request.Target) || request.ParentId < 1)
                 throw new InvalidDataException("Destino da atualização inválido.");
             string target = Path.Combine(Path.GetDirectoryName(stage)!, request.Target);
-            failed = ReadVersion(request.Version);
+            version = ReadVersion(request.Version);
             // Never downgrade this launcher.
-            if (failed <= CurrentVersion || !IsLauncher(target, CurrentVersion))
+            if (version <= CurrentVersion || !IsLauncher(target, CurrentVersion))
                 return;
             // Setting installed marks the point from which a failure triggers restore.
             installed = target;
             WaitForOriginal(request, installed);
             string candidate = Path.Combine(stage, CandidateFile);
-            VerifyCandidate(candidate, request, failed);
+            VerifyCandidate(candidate, request, version);
             // Holding the instance lock blocks a new launcher from starting during the swap;
             // File.Replace keeps the old file as the backup.
             using (FileStream _ = OpenInstance(userDirectory))
@@ -198,8 +198,8 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
                 }
                 // If the newly started copy is the one that failed, close the
                 // update loop so the restored executable does not re-offer it.
-                if (replaced && failed is not null)
-                    RememberRejection(failed);
+                if (replaced && version is not null)
+                    RememberRejection(version);
                 using Process restored = Start(installed, RestoredArgument, name);
             }
             catch (Exception restoreError) when (IsUpdateFailure(restoreError))
@@ -246,9 +246,9 @@ internal sealed class LauncherSelfUpdater(string userDirectory)
             // its file.
             for (int attempt = 0; attempt < 80; attempt++)
             {
-                bool request = File.Exists(Path.Combine(stage, RequestFile)) ||
+                bool pending = File.Exists(Path.Combine(stage, RequestFile)) ||
                                File.Exists(Path.Combine(stage, BackupFile));
-                if (!request)
+                if (!pending)
                 {
                     TryDelete(Path.Combine(stage, WorkerFile));
                     if (!File.Exists(Path.Combine(stage, WorkerFile)))
