@@ -25,7 +25,8 @@ public class ClientUpdaterTests
         updater.Play();
 
         string started = Path.Combine(root, "Client", "started.txt");
-        TestSite.Pump(() => File.Exists(started));
+        // The game creates the file before it writes the line, so the wait is for the whole line.
+        TestSite.Pump(() => File.Exists(started) && File.ReadAllText(started).EndsWith(Environment.NewLine));
         Assert.Contains(Path.Combine(root, "Client"), File.ReadAllText(started));
     }
 
