@@ -2,14 +2,13 @@ namespace SyraTra.Launcher.Tests;
 
 public class ClientUpdaterTests
 {
-    private static readonly byte[] Game = TestSite.GamePackage();
     private static readonly IProgress<UpdateProgress> Ignored = new Progress<UpdateProgress>();
 
     // The first check in a new per-user folder, as the form runs it: the site's 1.0.0 is installed.
     private static async Task<ClientUpdater> Install(string root)
     {
         TestSite.Reset();
-        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", Game);
+        TestSite.Publish("client", "SyraTra-1.0.0.zip", "1.0.0", TestSite.GamePackage());
         var updater = new ClientUpdater(root);
         Assert.Equal("SyraTra 1.0.0 foi instalado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
         Assert.True(updater.IsReady);
@@ -38,7 +37,7 @@ public class ClientUpdaterTests
 
         Assert.Equal("SyraTra 1.0.0 está atualizado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
         Assert.False(TestSite.WasRequested("/updates/client/windows-x64/SyraTra-1.0.0.zip"));
-        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", Game);
+        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", TestSite.GamePackage());
         Assert.Equal("SyraTra 1.1.0 foi instalado.", await updater.UpdateAsync(Ignored, CancellationToken.None));
     }
 
@@ -48,7 +47,7 @@ public class ClientUpdaterTests
         string root = TestSite.NewFolder();
         using ClientUpdater updater = await Install(root);
 
-        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", [.. Game, 0], new string('0', 64));
+        TestSite.Publish("client", "SyraTra-1.1.0.zip", "1.1.0", [.. TestSite.GamePackage(), 0], new string('0', 64));
         // The form catches InvalidOperationException; a bare InvalidDataException would crash it.
         await Assert.ThrowsAsync<InvalidOperationException>(() => updater.UpdateAsync(Ignored, CancellationToken.None));
         Assert.False(updater.IsReady);

@@ -91,7 +91,12 @@ internal static class TestSite
     }
 
     // The game package as the stand-in site packs it: stubs/Game.cs built by mcs as SyraTra.exe.
-    internal static byte[] GamePackage()
+    // mcs takes about a second, so all the tests share one package.
+    private static readonly Lazy<byte[]> Game = new(BuildGamePackage);
+
+    internal static byte[] GamePackage() => Game.Value;
+
+    private static byte[] BuildGamePackage()
     {
         string stubs = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(stubs, "stubs", "Game.cs")))
